@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace Tests;
+
+/// <summary>A child process (the host or the server stand-in) driven through its standard streams.</summary>
+public sealed class Proc : IDisposable
+{
+    readonly Process _p;
+    readonly List<string> _lines = new();
+
+    public Proc(string dll, string args, string dir)
+    {
+        var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, dll)}\" {args}")
+        {
+            WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true,
+            RedirectStandardError = true, UseShellExecute = false
+        };
+        _p = Process.Start(psi);
+        _p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
+        _p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
+        _p.BeginOutputReadLine();
+        _p.BeginErrorReadLine();
+    }
+
+    public int Mark { get { lock (_lines) return _lines.Count; } }
+    public string Output { get { lock (_lines) return string.Join("\n", _lines); } }
+    public string Since(int mark) { lock (_lines) return string.Join("\n", _lines.Skip(mark)); }
+
+    public void Send(params string[] lines)
+    {
+        foreach (var l in lines) _p.StandardInput.WriteLine(l);
+        _p.StandardInput.Flush();
+    }
+
+    /// <summary>Waits until the output since <paramref name="mark"/> holds the text; fails with the output otherwise.</summary>
+    public string Expect(string text, int mark = 0, int seconds = 20)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < until)
+        {
+            var s = Since(mark);
+            if (s.Contains(text)) return s;
+            Thread.Sleep(50);
+        }
+        throw new Xunit.Sdk.XunitException($"'{text}' not seen; output:\n{Output}");
+    }
+
+    public void Dispose()
+    {
+        try { if (!_p.HasExited) _p.Kill(true); } catch { }
+        _p.WaitForExit(5000);
+        _p.Dispose();
+    }
+}
+
+/// <summary>The host with the plugin loaded, in a fresh game folder, optionally with a server stand-in.</summary>
+public sealed class Game : IDisposable
+{
+    public readonly string Dir = Path.Combine(Path.GetTempPath(), "hosttest-" + Guid.NewGuid().ToString("N"));
+    public readonly int BridgePort = FreePort();
+    public readonly int ServerPort = FreePort();
+    public Proc Host, Server;
+
+    public static string Root
+    {
+        get
+        {
+            var d = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(d.FullName, "Program.sln"))) d = d.Parent;
+            return d.FullName;
+        }
+    }
+
+    /// <summary>Extra config lines go under their [Section] headers, e.g. "Archipelago.AutoConnect = true".</summary>
+    public Game(bool server = false, string seed = null, params string[] config)
+    {
+        Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
+        var sections = new Dictionary<string, List<string>>
+        {
+            ["Bridge"] = new() { $"Port = {BridgePort}" },
+            ["Archipelago"] = new() { $"Server = localhost:{ServerPort}" },
+        };
+        foreach (var c in config)
+        {
+            var dot = c.IndexOf('.');
+            var sec = c.Substring(0, dot);
+            if (!sections.ContainsKey(sec)) sections[sec] = new();
+            sections[sec].Add(c.Substring(dot + 1));
+        }
+        File.WriteAllText(Path.Combine(Dir, "BepInEx", "config", "soulstone.ap.bridge.cfg"),
+            string.Concat(sections.Select(s => $"[{s.Key}]\n{string.Join("\n", s.Value)}\n\n")));
+        if (server) StartServer(seed);
+        Host = new Proc("Host.dll", $"--dir \"{Dir}\"", Dir);
+        Host.Expect("panel ready");
+    }
+
+    public void StartServer(string seed = null)
+    {
+        seed ??= Path.Combine(Root, "stubs", "Server", "seed.json");
+        Server = new Proc("Server.dll", $"--port {ServerPort} --seed \"{seed}\"", Dir);
+        Thread.Sleep(300);
+    }
+
+    /// <summary>Sends the lines, then `show` until the shown text holds <paramref name="text"/>.</summary>
+    public string Shows(string text, int seconds = 20, params string[] lines)
+    {
+        Host.Send(lines);
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < until)
+        {
+            var mark = Host.Mark;
+            Host.Send("show");
+            Thread.Sleep(250);
+            var s = Host.Since(mark);
+            if (s.Contains(text)) return s;
+        }
+        throw new Xunit.Sdk.XunitException($"'{text}' not shown; output:\n{Host.Output}");
+    }
+
+    /// <summary>One request line on the loopback bridge, one reply line back.</summary>
+    public string Bridge(string line)
+    {
+        using var c = new TcpClient("127.0.0.1", BridgePort);
+        using var s = c.GetStream();
+        var w = new StreamWriter(s) { AutoFlush = true };
+        w.WriteLine(line);
+        return new StreamReader(s).ReadLine();
+    }
+
+    public string State() => Uri.UnescapeDataString(Bridge("STATE").Substring(3));
+
+    static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var p = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return p;
+    }
+
+    public void Dispose()
+    {
+        Host?.Dispose();
+        Server?.Dispose();
+        try { Directory.Delete(Dir, true); } catch { }
+    }
+}
