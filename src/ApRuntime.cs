@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Text;
 using BepInEx.Logging;
+using MilkshakeDev.UnityUtilities.Util;
 using UnityEngine;
 
 namespace SoulstoneAP
@@ -217,8 +218,8 @@ namespace SoulstoneAP
             // A negative _saveAt means no save is pending.
             if (_saveAt < 0f || Time.unscaledTime < _saveAt) return;
             // 3 = PROFILE, 13 = STATISTICS, 4 = ACHIEVEMENTS, 2 = CURRENCY.
-            string result = GameState.Save(new SaveFileKind[] { SaveFileKind.PROFILE, SaveFileKind.STATISTICS,
-                SaveFileKind.ACHIEVEMENTS, SaveFileKind.CURRENCY });
+            string result = GameState.Save(new PlayerDataUtil.SaveFileKind[] { PlayerDataUtil.SaveFileKind.PROFILE, PlayerDataUtil.SaveFileKind.STATISTICS,
+                PlayerDataUtil.SaveFileKind.ACHIEVEMENTS, PlayerDataUtil.SaveFileKind.CURRENCY });
             // OK clears the pending save, BUSY retries after 1 s, and any other result retries
             // after 5 s.
             if (result.StartsWith("OK", StringComparison.Ordinal))
@@ -644,7 +645,7 @@ namespace SoulstoneAP
         }
 
         /// <summary>AP-client log colours (RGB hex, no #).</summary>
-        private static string ColorOf(string category)
+        internal static string ColorOf(string category)
         {
             switch (category ?? "")
             {
@@ -884,6 +885,9 @@ namespace SoulstoneAP
                             case "trap":   _itemCommands[id] = "Trap:" + val; break;
                             case "souls":  _itemCommands[id] = "Souls:" + val; break;
                             case "resource": _itemCommands[id] = "Resource:" + val; break;
+                            case "mode":   _itemCommands[id] = "Mode:" + val; break;
+                            case "curse":  _itemCommands[id] = "Curse:" + val; break;
+                            case "weaponcap": _itemCommands[id] = "WeaponCap:" + val; break;
                             default: break;
                         }
                     }

@@ -16,4 +16,38 @@ namespace SoulstoneAP
         public readonly List<TierProgress> Rituals = new List<TierProgress>();
         public readonly List<TierProgress> Sigils = new List<TierProgress>();
     }
+
+    internal sealed class MapState
+    {
+        public string Id;
+        public float Completeness;
+    }
+
+    internal sealed class AchievementState
+    {
+        public string Id;
+        public bool Done;
+    }
+
+    /// <summary>One match from the profile's per-match stats.</summary>
+    internal sealed class MatchRecord
+    {
+        public string MapId;
+        public string CharacterId;
+        public string WeaponId;
+        public int CurseLevel;
+        public bool Victory;
+        public int GameMode;
+        public int EndlessLevel;
+        public float EndlessCompletedPercent;
+        public int EndlessType;
+    }
+
+    /// <summary>A character's ritual (mastery) or sigil (crusade) tier.</summary>
+    internal sealed class TierProgress
+    {
+        public string CharacterId;
+        public int Tier;
+        public int DynamicLevel;
+    }
 }
