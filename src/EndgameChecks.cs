@@ -144,7 +144,7 @@ internal static class EndgameChecks
     {
         var m = Win(map, curse, weapon, character);
         Injected.Add(m);
-        Plugin.Logger?.LogInfo($"AP: injected a win on {m.MapId} at curse {curse} ({m.CharacterId} {m.WeaponId})");
+        Plugin.Logger?.LogInfo($"AP: injected a win on {m.MapId} at curse {curse}");
         return Answer(snap, m);
     }
 

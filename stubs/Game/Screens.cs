@@ -229,6 +229,11 @@ public static class GameScreens
         Nodes.Clear();
         var canvas = _canvas = new GameObject("GameUI");
         canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+        canvas.AddComponent<UnityEngine.EventSystems.EventSystem>();
+        var camera = new GameObject("Main Camera");
+        camera.AddComponent<Camera>();
+        camera.AddComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>();
+        camera.transform.SetParent(canvas.transform, false);
         Transform ui = canvas.transform;
 
         GameObject maps = Root(ui, "maps", "MapSelectionScreen");
