@@ -107,6 +107,24 @@ public static class GameRun
             if (entry == null) map.AffixTierProgression.Add(entry = new PlayerProfileAffixTierProgressionData { Tier = tier });
             entry.Progression = 1f;
         }
+        // A Mastery win raises the character's ritual tier, a Crusade win its sigil tier, one step each.
+        string who = Character.ToString();
+        if (Mode == GameModes.Mastery)
+        {
+            PlayerProfileMasteryProgressData ritual = null;
+            foreach (var r in profile.MasteryProgression.Progress) if (r.CharacterId == who) ritual = r;
+            if (ritual == null) profile.MasteryProgression.Progress.Add(ritual = new PlayerProfileMasteryProgressData { CharacterId = who });
+            ritual.CharacterMasteryDifficultyTier++;
+            ritual.CharacterMasteryDynamicLevel = endlessLevel;
+        }
+        else if (Mode == GameModes.Crusade)
+        {
+            PlayerProfileCrusadeProgressData sigil = null;
+            foreach (var c in profile.CrusadeProgression.Progress) if (c.CharacterId == who) sigil = c;
+            if (sigil == null) profile.CrusadeProgression.Progress.Add(sigil = new PlayerProfileCrusadeProgressData { CharacterId = who });
+            sigil.DifficultyTier++;
+            sigil.DynamicLevel = endlessLevel;
+        }
         Global.AchievementCollection.UpdateMatchResultAchievements(profile.GameStats, profile.AchievementProgression, profile.TrackableUnlocks);
         GameFlow.Save(profile, Kind.MapData, Kind.STATISTICS, Kind.AchievementsProgression);
         End();

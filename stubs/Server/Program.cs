@@ -154,6 +154,15 @@ internal static class Program
                         ["cmd"] = "PrintJSON", ["type"] = "Chat", ["team"] = 0, ["slot"] = _slot,
                         ["message"] = (string)p["text"], ["data"] = Parts(PlayerName(_slot) + ": " + (string)p["text"]),
                     });
+                    // !hint answers with the first placement still unchecked, as a Hint print.
+                    var hint = _seed["placements"].AsObject().FirstOrDefault(kv => !Checked.Contains(long.Parse(kv.Key)));
+                    if (((string)p["text"]).StartsWith("!hint") && hint.Value != null)
+                        Broadcast(new JsonObject
+                        {
+                            ["cmd"] = "PrintJSON", ["type"] = "Hint", ["receiving"] = (int)hint.Value["player"], ["found"] = false,
+                            ["item"] = NetworkItem((int)hint.Value["item"], long.Parse(hint.Key), (int)hint.Value["player"]),
+                            ["location"] = new JsonObject { ["name"] = (string)_seed["slot_data"]["location_info"][hint.Key]?["name"] ?? hint.Key, ["player"] = _slot },
+                        });
                     break;
                 case "Bounce":
                     var bounced = p.DeepClone().AsObject();
