@@ -101,6 +101,38 @@ public sealed class Game : IDisposable
         Host.Expect("panel ready");
     }
 
+    /// <summary>Runs one host action and returns the line it prints (log lines aside).</summary>
+    public string Do(string line)
+    {
+        var mark = Host.Mark;
+        Host.Send(line);
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while (DateTime.UtcNow < until)
+        {
+            var reply = Host.Since(mark).Split('\n').FirstOrDefault(l => l.Length > 0 && l[0] != '[');
+            if (reply != null) return reply;
+            Thread.Sleep(20);
+        }
+        throw new Xunit.Sdk.XunitException($"no reply to '{line}'; output:\n{Host.Output}");
+    }
+
+    /// <summary>Picks a save slot and waits until the game has it.</summary>
+    public void Profile(int slot)
+    {
+        var mark = Host.Mark;
+        Host.Send($"profile {slot}");
+        Host.Expect($"profile {slot} ", mark);
+    }
+
+    /// <summary>Quits the host and starts it again on the same folder.</summary>
+    public void Restart()
+    {
+        Host.Send("quit");
+        Host.Dispose();
+        Host = new Proc("Host.dll", $"--dir \"{Dir}\"", Dir);
+        Host.Expect("panel ready");
+    }
+
     public void StartServer(string seed = null)
     {
         seed ??= Path.Combine(Root, "stubs", "Server", "seed.json");
