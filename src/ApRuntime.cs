@@ -360,9 +360,10 @@ namespace SoulstoneAP
                     NoteChat(JsonParser.GetString(message, "text", ""));
                     break;
                 case "ConnectionRefused":
+                    // Stop resets the status, so the refusal is written after it.
+                    _session.Stop();
                     _session.Status = "Refused: " + FirstError(message);
                     Log?.LogWarning("AP: connection refused - " + FirstError(message));
-                    _session.Stop();
                     break;
             }
         }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace Tests;
@@ -64,8 +65,7 @@ public sealed class Proc : IDisposable
 public sealed class Game : IDisposable
 {
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "hosttest-" + Guid.NewGuid().ToString("N"));
-    public readonly int BridgePort = FreePort();
-    public readonly int ServerPort = FreePort();
+    public readonly int BridgePort, ServerPort;
     public Proc Host, Server;
 
     public static string Root
@@ -81,6 +81,15 @@ public sealed class Game : IDisposable
     /// <summary>Extra config lines go under their [Section] headers, e.g. "Archipelago.AutoConnect = true".</summary>
     public Game(bool server = false, string seed = null, params string[] config)
     {
+        // Both listeners stay open until both ports are known, so the two differ.
+        var a = new TcpListener(IPAddress.Loopback, 0);
+        var b = new TcpListener(IPAddress.Loopback, 0);
+        a.Start();
+        b.Start();
+        BridgePort = ((IPEndPoint)a.LocalEndpoint).Port;
+        ServerPort = ((IPEndPoint)b.LocalEndpoint).Port;
+        a.Stop();
+        b.Stop();
         Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
         var sections = new Dictionary<string, List<string>>
         {
@@ -150,7 +159,8 @@ public sealed class Game : IDisposable
             var mark = Host.Mark;
             Host.Send("show");
             Thread.Sleep(250);
-            var s = Host.Since(mark);
+            // Log lines are left out: only what the canvases show counts.
+            var s = string.Join("\n", Host.Since(mark).Split('\n').Where(l => !Regex.IsMatch(l, @"^\[(Info|Warning|Error|Debug):")));
             if (s.Contains(text)) return s;
         }
         throw new Xunit.Sdk.XunitException($"'{text}' not shown; output:\n{Host.Output}");
@@ -167,15 +177,6 @@ public sealed class Game : IDisposable
     }
 
     public string State() => Uri.UnescapeDataString(Bridge("STATE").Substring(3));
-
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var p = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return p;
-    }
 
     public void Dispose()
     {

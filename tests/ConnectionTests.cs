@@ -1,0 +1,119 @@
+using System.IO;
+using Xunit;
+
+namespace Tests;
+
+public class ConnectionTests
+{
+    const string Auto = "Archipelago.AutoConnect = true";
+
+    [Fact]
+    public void ConnectsThroughThePanelAndDisconnects()
+    {
+        using var g = new Game(server: true);
+        g.Profile(1);
+        g.Shows("ConnectButtonLabel: Connect");
+        g.Host.Send("click SlotField", "key Backspace", "key Backspace", "type or");
+        g.Shows("Text: Survivor");
+        g.Shows("State: connected", 20, "click ConnectButton");
+        g.Server.Expect("recv Connect");
+        Assert.Contains("\"name\":\"Survivor\"", g.Server.Output);
+        g.Shows("ConnectButtonLabel: Disconnect");
+        g.Shows("State: not connected", 20, "click ConnectButton");
+    }
+
+    [Fact]
+    public void AnUnknownSlotIsRefused()
+    {
+        using var g = new Game(true, null, "Archipelago.SlotName = Nobody", Auto);
+        g.Profile(1);
+        g.Shows("Status: Refused: InvalidSlot");
+    }
+
+    [Fact]
+    public void WithNoServerTheRetryCountsDown()
+    {
+        using var g = new Game(config: Auto);
+        g.Profile(1);
+        g.Shows("State: retry in ");
+        g.Shows("Status: Disconnected - retrying in 5s");
+    }
+
+    [Fact]
+    public void ReceivedItemsApplyOnceAcrossReconnectsAndANewSeedReplaysThem()
+    {
+        using var g = new Game(true, null, Auto);
+        g.Profile(1);
+        g.Host.Expect("AP: joined slot 1");
+        g.Server.Send("send Character: Seer", "send Curse Tier 1", "send Mode: Endless", "send Weapon Upgrades +2");
+        g.Host.Expect("AP: item 1 -> Curse:1 (OK");
+        g.Host.Expect("AP: item 3 -> WeaponCap:2 (OK weapon upgrades allowed to +2)");
+        var state = g.State();
+        Assert.Contains("\"characters\":[\"Warden\",\"Seer\"]", state);
+        Assert.Contains("{\"id\":\"UnlockEndless\",\"progress\":1,\"done\":true}", state);
+
+        g.Restart();
+        g.Profile(1);
+        g.Host.Expect("4 item(s) replayed, 4 already applied");
+        Assert.DoesNotContain("granted character Seer", g.Host.Output);
+
+        g.Server.Send("quit");
+        var seed = Path.Combine(g.Dir, "seed2.json");
+        File.WriteAllText(seed, File.ReadAllText(Path.Combine(Game.Root, "stubs", "Server", "seed.json")).Replace("StandIn1", "StandIn2"));
+        g.StartServer(seed);
+        g.Server.Send("send Character: Brute");
+        g.Host.Expect("new seed 'StandIn2|Survivor|1' - replaying all 4 previously counted item(s)", 0, 30);
+        g.Host.Expect("AP: item 0 -> Char:Brute");
+    }
+
+    [Fact]
+    public void GrantsWaitForTheAllowedProfileAndAreRetried()
+    {
+        using var g = new Game(true, null, Auto);
+        g.Host.Expect("AP: joined slot 1");
+        g.Server.Send("send Character: Wisp");
+        g.Host.Expect("AP: holding Char:Wisp (ERR no save slot selected yet");
+        g.Profile(1);
+        g.Host.Expect("AP: (retried) Char:Wisp -> OK unlocked character Wisp");
+        Assert.Contains("\"characters\":[\"Warden\",\"Wisp\"]", g.State());
+    }
+
+    [Fact]
+    public void ClearedMapsAchievementsAndGoalProgressAreReported()
+    {
+        using var g = new Game(true, null, Auto);
+        g.Profile(1);
+        g.Host.Expect("AP: joined slot 1");
+        g.Do("screen maps");
+        g.Do("select SurvivorsDesert");
+        g.Do("fight");
+        g.Do("win");
+        g.Server.Expect("recv LocationChecks {\"cmd\":\"LocationChecks\",\"locations\":[5110,5111]}");
+        g.Host.Expect("cleared SurvivorsDesert without its map item - check 5001 not sent");
+        g.Server.Send("send Map: SurvivorsDesert");
+        g.Server.Expect("\"locations\":[5001]");
+        g.Host.Expect("-> Map:FrozenPeak (OK");
+        g.Do("select FrozenPeak");
+        g.Do("fight");
+        g.Do("win");
+        g.Server.Expect("\"locations\":[5002]");
+        g.Shows("Goal: 1/2 maps");
+    }
+
+    [Fact]
+    public void OtherPlayersTrafficAndTheChatButtonsReachThePanelLog()
+    {
+        using var g = new Game(true, null, Auto);
+        g.Profile(1);
+        g.Host.Expect("AP: joined slot 1");
+        g.Server.Send("found 2 3 Hookshot", "goal 2");
+        g.Host.Send("click ChatHint", "click ChatRelease");
+        g.Server.Expect("recv Say {\"cmd\":\"Say\",\"text\":\"!release\"}");
+        var shown = g.Shows("Survivor: !release");
+        Assert.True(shown.Contains("> !hint"), g.Host.Output);
+        Assert.Contains("Friend found Hookshot for player 3", shown);
+        Assert.Contains("Friend completed their goal", shown);
+        Assert.Contains("Hint: Map: FrozenPeak for you at Clear SurvivorsDesert", shown);
+        Assert.Contains("> !hint", shown);
+    }
+}
