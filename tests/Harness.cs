@@ -79,7 +79,10 @@ public sealed class Game : IDisposable
     }
 
     /// <summary>Extra config lines go under their [Section] headers, e.g. "Archipelago.AutoConnect = true".</summary>
-    public Game(bool server = false, string seed = null, params string[] config)
+    public Game(bool server = false, string seed = null, params string[] config) : this(true, server, seed, config) { }
+
+    /// <summary>With start false only the folder, its settings and the ports are made.</summary>
+    public Game(bool start, bool server = false, string seed = null, params string[] config)
     {
         // Both listeners stay open until both ports are known, so the two differ.
         var a = new TcpListener(IPAddress.Loopback, 0);
@@ -106,6 +109,7 @@ public sealed class Game : IDisposable
         File.WriteAllText(Path.Combine(Dir, "BepInEx", "config", "soulstone.ap.bridge.cfg"),
             string.Concat(sections.Select(s => $"[{s.Key}]\n{string.Join("\n", s.Value)}\n\n")));
         if (server) StartServer(seed);
+        if (!start) return;
         Host = new Proc("Host.dll", $"--dir \"{Dir}\"", Dir);
         Host.Expect("panel ready");
     }

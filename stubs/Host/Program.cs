@@ -15,14 +15,11 @@ using BepInEx.Unity.IL2CPP;
 
 namespace Host;
 
-internal static class Program
+public static class Program
 {
-    private static void Main(string[] args)
+    /// <summary>Opens the game on DIR and loads the plugin as the loader does.</summary>
+    public static BasePlugin Open(string dir)
     {
-        var at = Array.IndexOf(args, "--dir");
-        var dir = Path.GetFullPath(at >= 0 && at + 1 < args.Length ? args[at + 1] : "game");
-        Action<string> print = Console.WriteLine;
-
         GameActions.Boot(dir);
         Paths.GameRootPath = dir;
 
@@ -34,6 +31,16 @@ internal static class Program
         plugin.Log = new ManualLogSource(meta.Name);
         plugin.Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
         plugin.Load();
+        return plugin;
+    }
+
+    private static void Main(string[] args)
+    {
+        var at = Array.IndexOf(args, "--dir");
+        var dir = Path.GetFullPath(at >= 0 && at + 1 < args.Length ? args[at + 1] : "game");
+        Action<string> print = Console.WriteLine;
+
+        var plugin = Open(dir);
 
         var lines = new ConcurrentQueue<string>();
         new Thread(() => { string l; while ((l = Console.ReadLine()) != null) lines.Enqueue(l); }) { IsBackground = true }.Start();
