@@ -144,6 +144,13 @@ public class RunTests : ILogListener
         Frames(0.1);
         Assert.True(Shown("Blackout"));
         Assert.False(Shown("LeftBlack") || Shown("RightBlack"));
+        // The feed chimes the low trap tone (0.22 s), then the higher one (0.14 s) for progression.
+        var audio = UnityEngine.Object.FindObjectOfType<AudioSource>();
+        Assert.Equal(9702, audio.LastOneShot.samples);
+        Frames(0.5);
+        Ports.Server.Send("send Map: AshenCrypt");
+        Until("-> Map:AshenCrypt");
+        Assert.Equal(6174, audio.LastOneShot.samples);
     }
 
     [Fact]

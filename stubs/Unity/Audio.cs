@@ -1,4 +1,5 @@
-// Stand-in for the engine's audio (no sound: clips hold their samples, sources hold their settings).
+// Stand-in for the engine's audio (no sound: clips hold their samples, sources hold their settings and
+// the clip they last played).
 namespace UnityEngine
 {
     public sealed class AudioClip : Object
@@ -7,6 +8,8 @@ namespace UnityEngine
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => new AudioClip { name = name, _data = new float[lengthSamples * channels] };
+
+        public int samples => _data.Length;
 
         public bool SetData(float[] data, int offsetSamples)
         {
@@ -20,6 +23,8 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float volume { get; set; } = 1f;
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
+        /// <summary>The clip the last PlayOneShot played, for the host to hear.</summary>
+        public AudioClip LastOneShot { get; private set; }
+        public void PlayOneShot(AudioClip clip, float volumeScale) => LastOneShot = clip;
     }
 }
