@@ -205,4 +205,21 @@ public class RunTests : ILogListener
         var moved = GameRun.Player.Entity.transform.position - start;
         Assert.Equal(22.0, Math.Sqrt(moved.x * moved.x + moved.z * moved.z), 2);
     }
+
+    [Fact]
+    public void TheWheelOverThePanelLogScrollsBackThroughIt()
+    {
+        Do("leave");
+        for (var i = 0; i < 12; i++) Ports.Server.Send("send 500 Minor Soulstones");
+        Until("OK granted 500 MinorSoulstones");
+        Frames(1);
+        var scroll = UnityEngine.Object.FindObjectsOfType<ScrollRect>().First(s => s.gameObject.name == "LogViewport");
+        Assert.Equal(0f, scroll.verticalNormalizedPosition, 2);
+        var view = scroll.viewport;
+        var centre = view.TransformPoint(view.rect.center);
+        UnityEngine.InputSystem.Mouse.current.MoveTo(new Vector2(centre.x, centre.y));
+        UnityEngine.InputSystem.Mouse.current.Wheel(3);
+        Frames(0.5);
+        Assert.True(scroll.verticalNormalizedPosition > 0.1f, scroll.verticalNormalizedPosition.ToString());
+    }
 }
