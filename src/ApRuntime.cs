@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Text;
 using BepInEx.Logging;
-using MilkshakeDev.UnityUtilities.Util;
+using SaveFileKind = MilkshakeDev.UnityUtilities.Util.PlayerDataUtil.SaveFileKind;
 using UnityEngine;
 
 namespace SoulstoneAP
@@ -218,8 +218,8 @@ namespace SoulstoneAP
             // A negative _saveAt means no save is pending.
             if (_saveAt < 0f || Time.unscaledTime < _saveAt) return;
             // 3 = PROFILE, 13 = STATISTICS, 4 = ACHIEVEMENTS, 2 = CURRENCY.
-            string result = GameState.Save(new PlayerDataUtil.SaveFileKind[] { PlayerDataUtil.SaveFileKind.PROFILE, PlayerDataUtil.SaveFileKind.STATISTICS,
-                PlayerDataUtil.SaveFileKind.ACHIEVEMENTS, PlayerDataUtil.SaveFileKind.CURRENCY });
+            string result = GameState.Save(new SaveFileKind[] { SaveFileKind.PROFILE, SaveFileKind.STATISTICS,
+                SaveFileKind.ACHIEVEMENTS, SaveFileKind.CURRENCY });
             // OK clears the pending save, BUSY retries after 1 s, and any other result retries
             // after 5 s.
             if (result.StartsWith("OK", StringComparison.Ordinal))
