@@ -29,6 +29,7 @@ public class RunTests : ILogListener
     static RunTests()
     {
         Ports.StartServer();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Ports.Dispose();
         File.WriteAllText(Path.Combine(Ports.Dir, "BepInEx", "config", "soulstone.ap.bridge.cfg"),
             $"[Bridge]\nPort = {Port}\n[Archipelago]\nServer = localhost:{Ports.ServerPort}\nAutoConnect = true\n");
         BepInEx.Logging.Logger.Listeners.Add(new RunTests());
