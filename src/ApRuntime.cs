@@ -271,6 +271,7 @@ namespace SoulstoneAP
                 if (result.StartsWith("OK", StringComparison.Ordinal))
                 {
                     Plugin.Logger?.LogInfo("AP: (retried) " + grant.Command + " -> " + result);
+                    RememberItem(grant.Command);
                     _pendingGrants.RemoveAt(i);
                     // The watermark moves to this item's index + 1 and never moves back. If a
                     // later item already pushed it further, this call changes nothing.

@@ -864,6 +864,7 @@ internal static class GameState
                     {
                         return "ERR missing map id";
                     }
+                    GrantedMaps.Add(name);
                     if (HasMap(profile, name))
                     {
                         return $"OK already unlocked {name}";

@@ -71,11 +71,16 @@ public class ConnectionTests
     {
         using var g = new Game(true, null, Auto);
         g.Host.Expect("AP: joined slot 1");
-        g.Server.Send("send Character: Wisp");
-        g.Host.Expect("AP: holding Char:Wisp (ERR no save slot selected yet");
+        g.Server.Send("send Character: Wisp", "send Map: FrozenPeak");
+        g.Host.Expect("AP: holding Map:FrozenPeak (ERR no save slot selected yet");
         g.Profile(1);
-        g.Host.Expect("AP: (retried) Char:Wisp -> OK unlocked character Wisp");
+        g.Host.Expect("AP: (retried) Map:FrozenPeak -> OK unlocked map FrozenPeak");
         Assert.Contains("\"characters\":[\"Warden\",\"Wisp\"]", g.State());
+        g.Do("screen maps");
+        g.Do("select FrozenPeak");
+        g.Do("fight");
+        g.Do("win");
+        g.Server.Expect("\"locations\":[5002,");
     }
 
     [Fact]

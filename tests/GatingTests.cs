@@ -33,6 +33,9 @@ public class GatingTests
         g.Do("screen maps");
         Assert.Equal("refused: FrozenPeak stays locked", g.Do("select FrozenPeak"));
         Assert.Equal("selected SurvivorsDesert", g.Do("select SurvivorsDesert"));
+        g.Bridge("GRANT item=Map:FrozenPeak");
+        Assert.Equal("selected FrozenPeak", g.Do("select FrozenPeak"));
+        Assert.StartsWith("run started", g.Do("fight"));
     }
 
     [Fact]
