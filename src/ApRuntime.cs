@@ -443,7 +443,7 @@ namespace SoulstoneAP
                 .StartObject()
                 .Name("cmd").Value("Connect")
                 .Name("game").Value("Soulstone Survivors")
-                .Name("name").Value(Plugin.Slot.Value)
+                .Name("name").Value(_slotName)
                 .Name("uuid").Value(Guid.NewGuid().ToString())
                 .Name("version").StartObject()
                     .Name("major").Value(0).Name("minor").Value(6).Name("build").Value(8)
@@ -455,7 +455,7 @@ namespace SoulstoneAP
                 .Name("password").Value(Plugin.Password.Value ?? "")
                 .EndObject().ToString();
             _session.Send("[" + packet + "]");
-            _session.Status = "Joining slot '" + Plugin.Slot.Value + "'...";
+            _session.Status = "Joining slot '" + _slotName + "'...";
         }
 
         private void OnConnected(Dictionary<string, object> message)
@@ -1100,6 +1100,7 @@ namespace SoulstoneAP
                 if (result.StartsWith("OK", StringComparison.Ordinal))
                 {
                     RememberItem(command);
+                    _pendingGrants.RemoveAll(p => p.Index == globalIndex);
                     Log?.LogInfo("AP: item " + globalIndex + " -> " + command + " (" + result + ")");
                     // The watermark advances only when the grant reports OK. A failed grant stays
                     // in _pendingGrants and advances the watermark only when RetryPendingGrants

@@ -13,7 +13,7 @@ public class ConnectionTests
         using var g = new Game(server: true);
         g.Profile(1);
         g.Shows("ConnectButtonLabel: Connect");
-        g.Host.Send("click SlotField", "key Backspace", "key Backspace", "type or");
+        g.Host.Send("click SlotField", "key Backspace", "key Backspace", "type or", "key Space");
         g.Shows("Text: Survivor");
         g.Shows("State: connected", 20, "click ConnectButton");
         g.Server.Expect("recv Connect");
@@ -81,6 +81,16 @@ public class ConnectionTests
         g.Do("fight");
         g.Do("win");
         g.Server.Expect("\"locations\":[5002,");
+        g.Do("title");
+        g.Server.Send("send 500 Minor Soulstones");
+        g.Host.Expect("AP: holding Souls:500");
+        g.Shows("State: not connected", 20, "click ConnectButton");
+        g.Profile(1);
+        var mark = g.Host.Mark;
+        g.Host.Send("click ConnectButton");
+        g.Host.Expect("-> Souls:500 (OK", mark);
+        g.Host.Expect("profile saved after item grants", mark);
+        Assert.Contains("\"MinorSoulstones\": 500,", File.ReadAllText(Path.Combine(g.Dir, "saves", "profile1.json")));
     }
 
     [Fact]
