@@ -90,8 +90,10 @@ public class BridgeTests
         using var g = new Game();
         g.Profile(1);
         g.Bridge("GRANT item=Char:Brute");
+        g.Bridge("GRANT item=Curse:2");
         g.Restart();
         g.Profile(1);
         Assert.Contains("\"characters\":[\"Warden\",\"Brute\"]", g.State());
+        Assert.Contains("GrantedCurseTier = 2", File.ReadAllText(Path.Combine(g.Dir, "BepInEx", "config", "soulstone.ap.bridge.cfg")));
     }
 }

@@ -17,7 +17,10 @@ public abstract class ConfigEntryBase
 
 public sealed class ConfigEntry<T> : ConfigEntryBase
 {
-    public T Value { get; set; }
+    internal ConfigFile File;
+    private T _value;
+    /// <summary>Setting the value writes the file, as the loader's SaveOnConfigSet does.</summary>
+    public T Value { get => _value; set { _value = value; File?.Save(); } }
     public override object BoxedValue => Value;
 }
 
@@ -50,6 +53,7 @@ public class ConfigFile
         if (_stored.TryGetValue((section, key), out var text))
             entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
         _entries.Add(entry);
+        entry.File = this;
         Save();
         return entry;
     }
