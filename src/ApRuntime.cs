@@ -1306,10 +1306,10 @@ namespace SoulstoneAP
             {
                 // 0.999 rather than 1 allows for float rounding in the completeness value.
                 if (map.Completeness < 0.999f) continue;
-                // While maps are gated, a cleared map whose map item has not arrived is not added
-                // to _sentChecks. It is therefore re-evaluated every poll and sent once the item
-                // lands.
-                if (!_mapsAreDefault && !_grantedMaps.Contains(map.Id))
+                // While maps are gated (a seed without map items turns gating off), a cleared map
+                // whose map item has not arrived is not added to _sentChecks. It is therefore
+                // re-evaluated every poll and sent once the item lands.
+                if (!_mapsAreDefault && GameState.MapsFromItems && !_grantedMaps.Contains(map.Id))
                 {
                     // Cleared without its map item: the check is held back.
                     int heldCheck;

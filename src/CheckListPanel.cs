@@ -78,6 +78,8 @@ namespace SoulstoneAP
                 _panel.SetActive(false);
                 return;
             }
+            // The wheel delta lasts one frame, so it is read every frame, ahead of the throttle.
+            Wheel();
             if (Time.unscaledTime < _next) return;
             _next = Time.unscaledTime + 0.25f;
             ApRuntime rt = ApRuntime.Instance;
@@ -88,8 +90,6 @@ namespace SoulstoneAP
                 _version = version;
                 Render();
             }
-            // Wheel runs only on these 0.25s ticks.
-            Wheel();
         }
 
         private void Open()

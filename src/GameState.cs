@@ -848,7 +848,7 @@ internal static class GameState
                     }
                     // Only ever raised; -1 means unlimited.
                     var over = Plugin.GrantedWeaponCap?.Value ?? 1;
-                    if (v < 0 || over < 0 || v > over)
+                    if (over >= 0 && (v < 0 || v > over))
                     {
                         Plugin.GrantedWeaponCap.Value = v;
                         Plugin.Instance?.Config.Save();

@@ -401,7 +401,7 @@ internal sealed class ScreenEffects : MonoBehaviour
             if (Camera.main != null) return Camera.main;
             Camera? best = null;
             var cameras = Camera.allCameras;
-            for (var i = 0; i < cameras.Count; i++)
+            for (var i = 0; i < cameras.Length; i++)
             {
                 var cam = cameras[i];
                 if (cam == null || !cam.isActiveAndEnabled) continue;

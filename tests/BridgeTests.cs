@@ -35,6 +35,9 @@ public class BridgeTests
         Assert.StartsWith("OK unlocked Challenges", g.Bridge("GRANT item=Mode:Challenges"));
         Assert.StartsWith("OK unlocked rune RuneOfFire", g.Bridge("GRANT item=Rune:RuneOfFire"));
         Assert.StartsWith("OK granted 500", g.Bridge("GRANT item=Souls:500"));
+        g.Bridge("GRANT item=WeaponCap:-1");
+        g.Bridge("GRANT item=WeaponCap:4");
+        Assert.Contains("GrantedWeaponCap = -1", File.ReadAllText(Path.Combine(g.Dir, "BepInEx", "config", "soulstone.ap.bridge.cfg")));
         var state = g.State();
         Assert.Contains("\"characters\":[\"Warden\",\"Seer\"]", state);
         Assert.Contains("\"weapons\":[\"WeaponWarden-Sword\",\"WeaponSeer-Staff\"]", state);

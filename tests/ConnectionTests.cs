@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Tests;
@@ -113,6 +114,19 @@ public class ConnectionTests
         g.Do("win");
         g.Server.Expect("\"locations\":[5002]");
         g.Shows("Goal: 1/2 maps");
+
+        // A seed with no map items and no maps_default leaves maps ungated: a cleared map is reported.
+        var seed = Path.Combine(g.Dir, "nomaps.json");
+        File.WriteAllText(seed, string.Join("\n", File.ReadAllLines(Path.Combine(Game.Root, "stubs", "Server", "seed.json"))
+            .Where(l => !l.Contains("\"kind\": \"map\"") && !l.Contains("maps_default"))).Replace("\"weapons_default\": false,", "\"weapons_default\": false"));
+        using var free = new Game(true, seed, Auto);
+        free.Profile(1);
+        free.Host.Expect("AP: joined slot 1");
+        free.Do("screen maps");
+        free.Do("select SurvivorsDesert");
+        free.Do("fight");
+        free.Do("win");
+        free.Server.Expect("\"locations\":[5001,5110,5111]");
     }
 
     [Fact]

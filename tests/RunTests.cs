@@ -222,5 +222,14 @@ public class RunTests : ILogListener
         UnityEngine.InputSystem.Mouse.current.Wheel(3);
         Frames(0.5);
         Assert.True(scroll.verticalNormalizedPosition > 0.1f, scroll.verticalNormalizedPosition.ToString());
+
+        // The check list takes every notch (90 a notch), not only those on its quarter-second ticks.
+        UiActions.TryRun("click GlobalButton", _ => { });
+        Frames(0.5);
+        var list = UnityEngine.Object.FindObjectsOfType<ScrollRect>().First(s => s.gameObject.name == "Viewport");
+        centre = list.viewport.TransformPoint(list.viewport.rect.center);
+        UnityEngine.InputSystem.Mouse.current.MoveTo(new Vector2(centre.x, centre.y));
+        for (var i = 0; i < 4; i++) { UnityEngine.InputSystem.Mouse.current.Wheel(-1); Frames(0.02); }
+        Assert.True(list.velocity.y > 250f, list.velocity.y.ToString());
     }
 }

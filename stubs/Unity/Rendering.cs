@@ -18,7 +18,7 @@ namespace UnityEngine
         public float depth { get; set; }
         // The first active, enabled camera stands for the one tagged MainCamera.
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled);
-        public static IReadOnlyList<Camera> allCameras => FindObjectsOfType<Camera>().Where(c => c.enabled).ToArray();
+        public static Camera[] allCameras => FindObjectsOfType<Camera>().Where(c => c.enabled).ToArray();
     }
 
     public class Texture : Object
