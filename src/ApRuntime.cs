@@ -273,6 +273,7 @@ namespace SoulstoneAP
                     Plugin.Logger?.LogInfo("AP: (retried) " + grant.Command + " -> " + result);
                     RememberItem(grant.Command);
                     _pendingGrants.RemoveAt(i);
+                    SaveHeld();
                     // The watermark moves to this item's index + 1 and never moves back. If a
                     // later item already pushed it further, this call changes nothing.
                     AdvanceApplied(grant.Index + 1);   // only once it actually applies
@@ -283,6 +284,18 @@ namespace SoulstoneAP
                 }
             }
             if (changed) Plugin.Instance?.Config.Save();
+        }
+
+        /// <summary>Keeps the held indices in the config, so that a restart grants them when the
+        /// server sends them again.</summary>
+        private void SaveHeld()
+        {
+            Plugin.HeldItems.Value = string.Join(",", _pendingGrants.ConvertAll(p => p.Index.ToString()));
+        }
+
+        private static bool IsHeld(int index)
+        {
+            return Array.IndexOf(Plugin.HeldItems.Value.Split(','), index.ToString()) >= 0;
         }
 
         /// <summary>Advance the applied watermark, never backwards.</summary>
@@ -837,6 +850,8 @@ namespace SoulstoneAP
             int replaying = Plugin.AppliedItems.Value;
             Plugin.AppliedSeed.Value = seed;
             Plugin.AppliedItems.Value = 0;
+            _pendingGrants.Clear();
+            Plugin.HeldItems.Value = "";
             GameState.ResetLicences();
             Plugin.Instance?.Config.Save();
             Log?.LogInfo("AP: new seed '" + seed + "' - replaying all " + replaying
@@ -1038,10 +1053,10 @@ namespace SoulstoneAP
             {
                 int globalIndex = startIndex + i;
                 // Items below the persisted watermark were already applied on this machine in an
-                // earlier session, so they are never granted again. They are only re-noted
-                // silently (no chime) and their maps are remembered, which rebuilds the feed, the
-                // received-name set and the granted-map view after a reconnect.
-                if (globalIndex < watermark)
+                // earlier session, so they are never granted again, except those still held. They
+                // are only re-noted silently (no chime) and their maps are remembered, which
+                // rebuilds the feed, the received-name set and the granted-map view after a reconnect.
+                if (globalIndex < watermark && !IsHeld(globalIndex))
                 {
                     // Replayed at connect: on this machine already.
                     Dictionary<string, object> oldItem = JsonParser.AsObject(items[i]);
@@ -1101,10 +1116,11 @@ namespace SoulstoneAP
                 {
                     RememberItem(command);
                     _pendingGrants.RemoveAll(p => p.Index == globalIndex);
+                    SaveHeld();
                     Log?.LogInfo("AP: item " + globalIndex + " -> " + command + " (" + result + ")");
                     // The watermark advances only when the grant reports OK. A failed grant stays
-                    // in _pendingGrants and advances the watermark only when RetryPendingGrants
-                    // lands it.
+                    // in _pendingGrants (its index in HeldItems, across restarts) and advances the
+                    // watermark only when RetryPendingGrants lands it.
                     AdvanceApplied(globalIndex + 1);
                     // This delays the save by 2 s, so a burst of grants in one batch ends in a
                     // single save through MaybeSave's once-per-second poll.
@@ -1118,6 +1134,7 @@ namespace SoulstoneAP
                     // pending entry per item, so a grant is never applied twice once it succeeds.
                     if (!_pendingGrants.Exists(p => p.Index == globalIndex))
                         _pendingGrants.Add(new PendingGrant { Index = globalIndex, Command = command });
+                    SaveHeld();
                 }
             }
             // This persists AppliedItems (and any seed change) after every batch, even if nothing

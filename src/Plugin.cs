@@ -37,6 +37,7 @@ public sealed class Plugin : BasePlugin
     internal static ConfigEntry<bool> FeedSounds;
     internal static ConfigEntry<int> AppliedItems;
     internal static ConfigEntry<string> AppliedSeed;
+    internal static ConfigEntry<string> HeldItems;
     internal static ConfigEntry<string> LicensedCrafters;
 
     public static Plugin Instance { get; private set; }
@@ -88,6 +89,8 @@ public sealed class Plugin : BasePlugin
             "Internal: number of received items already applied. Reset to 0 to re-apply the whole seed.");
         AppliedSeed = Config.Bind("Archipelago", "AppliedSeed", "",
             "Internal: seed and slot the AppliedItems counter belongs to. Joining a different seed starts the counter over.");
+        HeldItems = Config.Bind("Archipelago", "HeldItems", "",
+            "Internal: indices of received items whose grant is still held. They are granted when the server sends them again.");
         LicensedCrafters = Config.Bind("Archipelago", "CraftingLicences", "",
             "Internal: characters whose Craft: item has arrived this seed. Cleared when the seed changes.");
 

@@ -60,11 +60,19 @@ public class ConnectionTests
 
         g.Server.Send("quit");
         var seed = Path.Combine(g.Dir, "seed2.json");
-        File.WriteAllText(seed, File.ReadAllText(Path.Combine(Game.Root, "stubs", "Server", "seed.json")).Replace("StandIn1", "StandIn2"));
+        File.WriteAllText(seed, File.ReadAllText(Path.Combine(Game.Root, "stubs", "Server", "seed.json")).Replace("StandIn1", "StandIn2")
+            .Replace("\"value\": \"Wisp\"", "\"value\": \"Nobody\""));
         g.StartServer(seed);
         g.Server.Send("send Character: Brute");
         g.Host.Expect("new seed 'StandIn2|Survivor|1' - replaying all 4 previously counted item(s)", 0, 30);
         g.Host.Expect("AP: item 0 -> Char:Brute");
+
+        // An item held while a later one lands is asked for again after a restart.
+        g.Server.Send("send Character: Wisp", "send Character: Seer");
+        g.Host.Expect("-> Char:Seer (OK");
+        g.Restart();
+        g.Profile(1);
+        g.Host.Expect("AP: holding Char:Nobody (ERR unknown character");
     }
 
     [Fact]
