@@ -154,9 +154,11 @@ internal sealed class ApSession
                     catch (Exception e)
                     {
                         Status = $"Error ({scheme}{(compress ? " + compression" : "")}): {e.Message}";
-                        // Only the compressed attempt falls through to the uncompressed one. A
-                        // failure without compression moves on to the next scheme.
-                        if (compress) continue;   // retry the same scheme without compression
+                        // Only a compressed attempt that never connected falls through to the
+                        // uncompressed one. A failure without compression moves on to the next
+                        // scheme, and a session that was reached waits 5s in the outer loop.
+                        if (compress && !reached) continue;   // retry the same scheme without compression
+                        break;
                     }
                     finally
                     {
@@ -178,6 +180,8 @@ internal sealed class ApSession
             // Cleared on waking so the countdown reads 0 while the next connect is in progress.
             Interlocked.Exchange(ref _retryAtTicks, 0);
         }
+        // A later Start owns the status and the deadline once it has replaced this token.
+        if (_cts?.Token != token) return;
         Interlocked.Exchange(ref _retryAtTicks, 0);
         Status = "Not connected";
     }

@@ -130,6 +130,7 @@ public sealed class CursedChoice : MonoBehaviour
         {
             Log?.LogError("AP: cursed choice build failed: " + e);
             Close();
+            Unpause();
         }
     }
 
@@ -300,7 +301,12 @@ public sealed class CursedChoice : MonoBehaviour
         // Reasserted every frame because the panel and other code can change these while the
         // prompt is up.
         if (Time.timeScale != 0f) Time.timeScale = 0f;
-        if (_pausePanel != null && !_pausePanel.IsPaused) _pausePanel.SetPauseState(true);
+        if (_pausePanel != null && !_pausePanel.IsPaused)
+        {
+            // Paused again by us, so Unpause releases it.
+            _pausePanel.SetPauseState(true);
+            _alreadyPaused = false;
+        }
     }
 
     private void RefreshCounter()
