@@ -224,7 +224,7 @@ public sealed class ApPanel : MonoBehaviour
         foreach (Field f in _fields)
         {
             // Compares references, so exactly one field, or none, ends up active.
-            f.Active = (object)f == field;
+            f.Active = f == field;
         }
 
         _activeField = field;
@@ -271,7 +271,7 @@ public sealed class ApPanel : MonoBehaviour
         if (key >= Key.Numpad0 && key <= Key.Numpad9)
         {
             // Neither shift nor caps lock affects the numpad.
-            return (char)('0' + (key - Key.Numpad0));        // caps doesn't affect the numpad
+            return (char)('0' + (key - Key.Numpad0));
         }
 
         switch (key)
@@ -561,16 +561,16 @@ public sealed class ApPanel : MonoBehaviour
         globalLabel.fontSize = 13;
 
         // Server commands, sent as chat.
-        MakeButton(panel, "ChatHint",    "Hint",    ChatColor, new Vector2(-200f, -612f), new Vector2(92f, 24f), () => SendChat("!hint"),    out TextMeshProUGUI h7);
-        h7.fontSize = 11.5f;
-        MakeButton(panel, "ChatMissing", "Missing", ChatColor, new Vector2(-100f, -612f), new Vector2(92f, 24f), () => SendChat("!missing"), out TextMeshProUGUI h6);
-        h6.fontSize = 11.5f;
-        MakeButton(panel, "ChatGoal",    "Goal",    ChatColor, new Vector2(0f,    -612f), new Vector2(92f, 24f), () => SendChat("!goal"),    out TextMeshProUGUI h5);
-        h5.fontSize = 11.5f;
-        MakeButton(panel, "ChatRelease", "Release", ChatColor, new Vector2(100f,  -612f), new Vector2(92f, 24f), () => SendChat("!release"), out TextMeshProUGUI h4);
-        h4.fontSize = 11.5f;
-        MakeButton(panel, "ChatCollect", "Collect", ChatColor, new Vector2(200f,  -612f), new Vector2(92f, 24f), () => SendChat("!collect"), out TextMeshProUGUI h3);
-        h3.fontSize = 11.5f;
+        MakeButton(panel, "ChatHint",    "Hint",    ChatColor, new Vector2(-200f, -612f), new Vector2(92f, 24f), () => SendChat("!hint"),    out TextMeshProUGUI hintLabel);
+        hintLabel.fontSize = 11.5f;
+        MakeButton(panel, "ChatMissing", "Missing", ChatColor, new Vector2(-100f, -612f), new Vector2(92f, 24f), () => SendChat("!missing"), out TextMeshProUGUI missingLabel);
+        missingLabel.fontSize = 11.5f;
+        MakeButton(panel, "ChatGoal",    "Goal",    ChatColor, new Vector2(0f,    -612f), new Vector2(92f, 24f), () => SendChat("!goal"),    out TextMeshProUGUI goalLabel);
+        goalLabel.fontSize = 11.5f;
+        MakeButton(panel, "ChatRelease", "Release", ChatColor, new Vector2(100f,  -612f), new Vector2(92f, 24f), () => SendChat("!release"), out TextMeshProUGUI releaseLabel);
+        releaseLabel.fontSize = 11.5f;
+        MakeButton(panel, "ChatCollect", "Collect", ChatColor, new Vector2(200f,  -612f), new Vector2(92f, 24f), () => SendChat("!collect"), out TextMeshProUGUI collectLabel);
+        collectLabel.fontSize = 11.5f;
 
         // Scrollable message log (multiple lines, scrolled with the mouse wheel).
         RectTransform viewport = MakeRect("LogViewport", panel);
