@@ -847,8 +847,8 @@ internal static class GameState
                         return $"ERR bad weapon cap '{name}'";
                     }
                     // Only ever raised; -1 means unlimited.
-                    var over = Plugin.GrantedWeaponCap?.Value ?? 1;
-                    if (over >= 0 && (v < 0 || v > over))
+                    var stored = Plugin.GrantedWeaponCap?.Value ?? 1;
+                    if (stored >= 0 && (v < 0 || v > stored))
                     {
                         Plugin.GrantedWeaponCap.Value = v;
                         Plugin.Instance?.Config.Save();
@@ -856,7 +856,7 @@ internal static class GameState
                     // The reply reports the requested cap whether or not it replaced the stored
                     // one.
                     var shown = v < 0 ? "unlimited" : "+" + v;
-                    Log?.LogInfo($"weapon upgrade cap -> {shown} (was {(over < 0 ? "unlimited" : "+" + over.ToString())})");
+                    Log?.LogInfo($"weapon upgrade cap -> {shown} (was {(stored < 0 ? "unlimited" : "+" + stored.ToString())})");
                     return $"OK weapon upgrades allowed to {shown}";
                 }
                 case "map":
@@ -1403,7 +1403,7 @@ internal static class GameState
         }
         // Example: a requirement of 1250 at 10% gives 125. A requirement of 4 at 10% gives 0.4,
         // which rounds to 0 and is raised to the floor of 1. The grant never exceeds 1,000,000.
-        var grant = (int)System.Math.Round(requirement * percent / 100.0, MidpointRounding.AwayFromZero);
+        var grant = (int)Math.Round(requirement * percent / 100.0, MidpointRounding.AwayFromZero);
         if (grant < 1)
         {
             grant = 1;
@@ -1413,7 +1413,6 @@ internal static class GameState
             grant = 1_000_000;
         }
         var before = target.CharacterPrestige;
-        var beforeLevel = level;
         try
         {
             target.CharacterPrestige = before + grant;
@@ -1423,7 +1422,7 @@ internal static class GameState
             {
                 // Example: prestige 2600 over a requirement of 1250 gives floor(2.08) + 1 = level
                 // 3. The level only rises, never falls, and stops at 150.
-                var overflow = (int)System.Math.Floor((double)(target.CharacterPrestige / requirement)) + 1;
+                var overflow = (int)Math.Floor(target.CharacterPrestige / requirement) + 1;
                 if (overflow > 150)
                 {
                     overflow = 150;
@@ -1443,10 +1442,10 @@ internal static class GameState
         }
         // A failed sync is only logged, and the experience grant still answers OK.
         SyncPrestigeAchievements(profile);
-        Log?.LogInfo($"character xp: {target.CharacterId} level {beforeLevel} -> {target.CharacterPrestigeLevel}, " +
+        Log?.LogInfo($"character xp: {target.CharacterId} level {level} -> {target.CharacterPrestigeLevel}, " +
                      $"prestige {before} -> {target.CharacterPrestige} (+{grant}, table says {requirement:0.#} per level)");
         return $"OK granted {grant} prestige to {target.CharacterId} " +
-               $"(level {beforeLevel} -> {target.CharacterPrestigeLevel}, prestige {before} -> {target.CharacterPrestige})";
+               $"(level {level} -> {target.CharacterPrestigeLevel}, prestige {before} -> {target.CharacterPrestige})";
     }
 
     /// <summary>Runs the game's prestige level achievement checks for every character.</summary>
@@ -1459,8 +1458,7 @@ internal static class GameState
             {
                 return;
             }
-            var characters = profile.CharacterProgression.Progress;
-            foreach (var c in characters)
+            foreach (var c in profile.CharacterProgression.Progress)
             {
                 if (c is null)
                 {
@@ -1589,10 +1587,10 @@ internal static class GameState
         }
         // Each soulstone kind and each held item has the same chance, whatever its amount.
         var pick = UnityEngine.Random.Range(0, choices.Count);
-        var stock2 = amounts[pick];
+        var holding = amounts[pick];
         // Example: holding 37 at 10% gives 3.7, which rounds to 4. Holding 4 at 10% gives 0.4,
         // which rounds to 0 and is raised to 1.
-        var amount = (int)System.Math.Round(stock2 * percent / 100.0, MidpointRounding.AwayFromZero);
+        var amount = (int)Math.Round(holding * percent / 100.0, MidpointRounding.AwayFromZero);
         if (amount < 1)
         {
             amount = 1;
@@ -1628,8 +1626,8 @@ internal static class GameState
             Log?.LogError($"resource share failed while granting: {e.Message}");
             return $"ERR {e.GetType().Name}: {e.Message}";
         }
-        Log?.LogInfo($"resource cache: +{amount} {choices[pick]} ({percent:0.#}% of {stock2})");
-        return $"OK granted {amount} {choices[pick]} ({percent:0.#}% of {stock2})";
+        Log?.LogInfo($"resource cache: +{amount} {choices[pick]} ({percent:0.#}% of {holding})");
+        return $"OK granted {amount} {choices[pick]} ({percent:0.#}% of {holding})";
     }
 
     /// <summary>
@@ -1664,7 +1662,7 @@ internal static class GameState
             else
             {
                 // Name lookup ignores case; ItemId.Nothing is refused.
-                if (!System.Enum.TryParse<Il2CppSystems.Items.ItemId>(id.Trim(), true, out var parsed)
+                if (!Enum.TryParse<Il2CppSystems.Items.ItemId>(id.Trim(), true, out var parsed)
                     || parsed == Il2CppSystems.Items.ItemId.Nothing)
                 {
                     return $"ERR unknown material '{id}' - e.g. CommonSilver, UncommonSapphire, RareMithril";
@@ -1749,7 +1747,7 @@ internal static class GameState
         }
         if (removed == 0)
         {
-            return $"OK nothing to remove";
+            return "OK nothing to remove";
         }
         // A matching starting map is removed too. EnsureStartingMap writes at most once per
         // session, so after it has run it does not put the entry back.
@@ -1768,7 +1766,7 @@ internal static class GameState
         {
             return $"ERR {err}";
         }
-        var wipeAll = string.IsNullOrEmpty(which) || string.Equals(which.Trim(), "all", StringComparison.OrdinalIgnoreCase);
+        var allMaps = string.IsNullOrEmpty(which) || string.Equals(which.Trim(), "all", StringComparison.OrdinalIgnoreCase);
         var changed = 0;
         try
         {
@@ -1778,7 +1776,7 @@ internal static class GameState
                 {
                     continue;
                 }
-                if (!wipeAll && !string.Equals(entry.MapId, which.Trim(), StringComparison.OrdinalIgnoreCase))
+                if (!allMaps && !string.Equals(entry.MapId, which.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -1799,7 +1797,7 @@ internal static class GameState
         // With nothing changed, no save is requested.
         if (changed == 0)
         {
-            return $"OK nothing to complete";
+            return "OK nothing to complete";
         }
         Save(PlayerDataUtil.SaveFileKind.MapData);
         Log?.LogInfo($"set {changed} map(s) to 100% completeness ({(which ?? "all")})");
@@ -1807,7 +1805,7 @@ internal static class GameState
     }
 
     /// <summary>Unlocks maps for this seed. Maps are locations, not items.</summary>
-    public static string UnlockMaps(System.Collections.Generic.IEnumerable<string> mapIds)
+    public static string UnlockMaps(IEnumerable<string> mapIds)
     {
         if (!TryGetProfile(out var profile, out var err))
         {
