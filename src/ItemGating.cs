@@ -613,7 +613,7 @@ internal static class ItemGating
         }
         // The starting map matches without regard to case. Each check on it calls
         // EnsureStartingMap.
-        if (string.Equals(mapId, "SurvivorsDesert", System.StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(mapId, GameState.StartingMap, System.StringComparison.OrdinalIgnoreCase))
         {
             GameState.EnsureStartingMap();
             return true;

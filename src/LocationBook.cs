@@ -73,8 +73,8 @@ namespace SoulstoneAP
                 };
                 // A missing or non-array "needs" leaves the check with no needs, so it shows as
                 // doable until it is checked.
-                if (entry.TryGetValue("needs", out object raw_needs)
-                    && JsonParser.AsArray(raw_needs) is List<object> needs)
+                if (entry.TryGetValue("needs", out object rawNeeds)
+                    && JsonParser.AsArray(rawNeeds) is List<object> needs)
                 {
                     foreach (object need in needs)
                     {
@@ -105,8 +105,7 @@ namespace SoulstoneAP
                     continue;
                 total++;
                 // With no runtime nothing counts as done, so this reads "0/total".
-                bool checked_ = IsDone(runtime, info);
-                if (checked_)
+                if (IsDone(runtime, info))
                     done++;
             }
             return total == 0 ? "" : $"{done}/{total}";
@@ -176,11 +175,9 @@ namespace SoulstoneAP
                         groupDone++;
                 // The header counts done checks over the whole group, not just one section.
                 text.Append(label).Append("  ").Append(groupDone).Append('/').Append(infos.Count).Append('\n');
-                // These kinds must equal DoableGroup, BlockedGroup and DoneGroup, because Append
-                // compares them against GroupOf.
-                Append(text, runtime, infos, 0, "doable now");
-                Append(text, runtime, infos, 1, "blocked");
-                Append(text, runtime, infos, 2, "completed");
+                Append(text, runtime, infos, DoableGroup, "doable now");
+                Append(text, runtime, infos, BlockedGroup, "blocked");
+                Append(text, runtime, infos, DoneGroup, "completed");
                 text.Append('\n');
             }
             return text.ToString().TrimEnd('\n');
