@@ -23,8 +23,8 @@ namespace SoulstoneAP
         private bool _autoConnectTried;
         private float _nextPoll;
 
-        // map name -> our map:... location id (from LocationBook)
         private readonly HashSet<string> _receivedItems = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // map name -> its location id (from slot_data's "maps")
         private readonly Dictionary<string, int> _mapLocations = new Dictionary<string, int>();
         private readonly Dictionary<string, int> _achievementLocations = new Dictionary<string, int>();
         private readonly List<string> _goalMaps = new List<string>();
@@ -37,13 +37,13 @@ namespace SoulstoneAP
         private float _nextKnockbackSend;
         private float _nextLinkPoll;
         private float _effectNoticeUntil;
-        // server item index -> our game-side command
+        // server item id -> our game-side command
         private readonly Dictionary<int, string> _itemCommands = new Dictionary<int, string>();
         private readonly HashSet<string> _grantedMaps = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly List<PendingGrant> _pendingGrants = new List<PendingGrant>();
         private const int MaxLogLines = 200;
         private readonly List<EventLine> _events = new List<EventLine>();
-        public List<ApRuntime.FeedEntry> Feed { get { return _feed; } }
+        public List<FeedEntry> Feed { get { return _feed; } }
         public string EventLog
         {
             get
@@ -62,10 +62,10 @@ namespace SoulstoneAP
         public int EventLogVersion { get; private set; }
         private readonly Dictionary<int, string> _playerNames = new Dictionary<int, string>();
         private int _ourSlot = -1;
-        private readonly List<ApRuntime.FeedEntry> _feed = new List<ApRuntime.FeedEntry>();
-        private UnityEngine.AudioSource _audio;
-        private UnityEngine.AudioClip _goodTone;
-        private UnityEngine.AudioClip _badTone;
+        private readonly List<FeedEntry> _feed = new List<FeedEntry>();
+        private AudioSource _audio;
+        private AudioClip _goodTone;
+        private AudioClip _badTone;
         private float _saveAt = -1f;
         private bool _mapsAreDefault;
         private bool _soundWarned;
@@ -90,8 +90,8 @@ namespace SoulstoneAP
                 // A pending retry countdown overrides the joined status.
                 if (_session.RetrySeconds > 0) return _session.Status;
                 // A trap or link notice is appended for 6 s after ShowNotice.
-                return _joined ? "In game (v1.3.0): " + _joinStatus
-                        + (UnityEngine.Time.unscaledTime < _effectNoticeUntil ? " | " + _effectNotice : "")
+                return _joined ? "In game (v" + Plugin.Version + "): " + _joinStatus
+                        + (Time.unscaledTime < _effectNoticeUntil ? " | " + _effectNotice : "")
                     : _session.Status;
             }
         }
@@ -563,7 +563,7 @@ namespace SoulstoneAP
             if (string.IsNullOrEmpty(text)) return;
             string c = string.IsNullOrEmpty(cls) ? ClassOf(kind) : cls;
             _feed.Add(new FeedEntry { Text = text, Kind = kind ?? "", Key = key ?? "",
-                Class = c, Time = UnityEngine.Time.unscaledTime });
+                Class = c, Time = Time.unscaledTime });
             while (_feed.Count > 24) _feed.RemoveAt(0);
             // Only unsilenced progression and trap entries chime. Other players' items and
             // replayed items are always passed as silent.
@@ -680,14 +680,14 @@ namespace SoulstoneAP
         {
             if (Plugin.FeedSounds == null || !Plugin.FeedSounds.Value) return;
             // Chimes are throttled to one per 0.4 s, so a batch of grants plays a single tone.
-            if (UnityEngine.Time.unscaledTime < _nextChime) return;   // bundled grants: not a fanfare each
+            if (Time.unscaledTime < _nextChime) return;   // bundled grants: not a fanfare each
             // The throttle is set before the try, so a failing play is also throttled.
-            _nextChime = UnityEngine.Time.unscaledTime + 0.4f;
+            _nextChime = Time.unscaledTime + 0.4f;
             try
             {
                 if (_audio == null)
                 {
-                    _audio = gameObject.AddComponent<UnityEngine.AudioSource>();
+                    _audio = gameObject.AddComponent<AudioSource>();
                     _audio.playOnAwake = false;
                     _audio.spatialBlend = 0f;          // flat UI sound, no directionality
                     _audio.volume = 0.35f;             // subtle, even before the per-shot scale
@@ -712,22 +712,22 @@ namespace SoulstoneAP
             }
         }
 
-        private static UnityEngine.AudioClip Tone(float hz, float seconds)
+        private static AudioClip Tone(float hz, float seconds)
         {
             // This gives one sample per 1/44100 s, rounded up and at least one. For example, 0.14
             // s gives 6174 samples and 0.22 s gives 9702.
-            int n = UnityEngine.Mathf.Max(1, UnityEngine.Mathf.CeilToInt(44100 * seconds));
+            int n = Mathf.Max(1, Mathf.CeilToInt(44100 * seconds));
             float[] samples = new float[n];
             for (int i = 0; i < n; i++)
             {
                 float t = i / 44100f;
                 // sine with a short fade in/out so it never clicks
-                float env = UnityEngine.Mathf.Min(1f, t * 60f) * UnityEngine.Mathf.Min(1f, (seconds - t) * 30f);
+                float env = Mathf.Min(1f, t * 60f) * Mathf.Min(1f, (seconds - t) * 30f);
                 // Peak amplitude is 0.5 before the AudioSource volume and the per-shot scale
                 // apply.
-                samples[i] = UnityEngine.Mathf.Sin(2f * UnityEngine.Mathf.PI * hz * t) * 0.5f * env;
+                samples[i] = Mathf.Sin(2f * Mathf.PI * hz * t) * 0.5f * env;
             }
-            UnityEngine.AudioClip clip = UnityEngine.AudioClip.Create("ap_tone", n, 1, 44100, false);
+            AudioClip clip = AudioClip.Create("ap_tone", n, 1, 44100, false);
             clip.SetData(samples, 0);
             return clip;
         }
@@ -1150,7 +1150,7 @@ namespace SoulstoneAP
             // This does nothing until the runtime has woken.
             if (_instance == null) return;
             _instance._effectNotice = text;
-            _instance._effectNoticeUntil = UnityEngine.Time.unscaledTime + 6f;
+            _instance._effectNoticeUntil = Time.unscaledTime + 6f;
         }
 
         private sealed class PendingGrant
