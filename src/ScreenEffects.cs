@@ -138,78 +138,78 @@ internal sealed class ScreenEffects : MonoBehaviour
 
     public static void EnableFullBlur()
     {
-        var blur = _instance;
-        if (blur == null) return;
+        var effects = _instance;
+        if (effects == null) return;
         // Marking the player as seen arms the run-end check, so an effect that arrives while no
         // living player exists is dropped about a second later.
-        blur._seenPlayer = true;
-        blur._fullBlur = true;
-        blur.EnsureBlurCanvas();
-        blur.ApplyBlurState();
+        effects._seenPlayer = true;
+        effects._fullBlur = true;
+        effects.EnsureBlurCanvas();
+        effects.ApplyBlurState();
     }
 
     public static void EnableCenterBlur()
     {
-        var blur = _instance;
-        if (blur == null) return;
-        blur._seenPlayer = true;
-        blur._centerBlur = true;
-        blur.EnsureBlurCanvas();
-        blur.ApplyBlurState();
+        var effects = _instance;
+        if (effects == null) return;
+        effects._seenPlayer = true;
+        effects._centerBlur = true;
+        effects.EnsureBlurCanvas();
+        effects.ApplyBlurState();
     }
 
     public static void EnableDeuteranopia()
     {
-        var blur = _instance;
-        if (blur == null) return;
-        blur._seenPlayer = true;
+        var effects = _instance;
+        if (effects == null) return;
+        effects._seenPlayer = true;
         // The two colour-blindness modes are exclusive; the latest trap wins.
-        blur._deuteranopia = true;
-        blur._tritanopia = false;
-        blur.RebuildVolume();
+        effects._deuteranopia = true;
+        effects._tritanopia = false;
+        effects.RebuildVolume();
     }
 
     public static void EnableTritanopia()
     {
-        var blur = _instance;
-        if (blur == null) return;
-        blur._seenPlayer = true;
-        blur._tritanopia = true;
-        blur._deuteranopia = false;
-        blur.RebuildVolume();
+        var effects = _instance;
+        if (effects == null) return;
+        effects._seenPlayer = true;
+        effects._tritanopia = true;
+        effects._deuteranopia = false;
+        effects.RebuildVolume();
     }
 
     public static void EnableDeepFried()
     {
-        var blur = _instance;
-        if (blur == null) return;
-        blur._seenPlayer = true;
-        blur._deepFried = true;
-        blur.RebuildVolume();
+        var effects = _instance;
+        if (effects == null) return;
+        effects._seenPlayer = true;
+        effects._deepFried = true;
+        effects.RebuildVolume();
     }
 
     public static void Blackout(float seconds)
     {
-        var blur = _instance;
-        if (blur == null) return;
-        blur._seenPlayer = true;
+        var effects = _instance;
+        if (effects == null) return;
+        effects._seenPlayer = true;
         // Repeated blackouts extend but never shorten the current one, and each lasts at least 0.1
         // s: a 2 s blackout at t=10 while one runs until 13 leaves 13.
-        blur._blindUntil = Mathf.Max(blur._blindUntil, Time.time + Mathf.Max(0.1f, seconds));
-        blur.EnsureOverlayCanvas();
-        blur.UpdateBlind();
+        effects._blindUntil = Mathf.Max(effects._blindUntil, Time.time + Mathf.Max(0.1f, seconds));
+        effects.EnsureOverlayCanvas();
+        effects.UpdateBlind();
     }
 
     public static void HalfBlack()
     {
-        var blur = _instance;
-        if (blur == null) return;
-        blur._seenPlayer = true;
-        blur.EnsureOverlayCanvas();
+        var effects = _instance;
+        if (effects == null) return;
+        effects._seenPlayer = true;
+        effects.EnsureOverlayCanvas();
         // The int overload excludes the maximum, so this is an even pick of left or right; a later
         // trap may cover the other half and black out the whole screen.
-        if (UnityEngine.Random.Range(0, 2) == 0) blur._leftBlack = true; else blur._rightBlack = true;
-        blur.UpdateBlackPanels();
+        if (UnityEngine.Random.Range(0, 2) == 0) effects._leftBlack = true; else effects._rightBlack = true;
+        effects.UpdateBlackPanels();
     }
 
     private void EnsureBlurCanvas()
@@ -453,8 +453,7 @@ internal sealed class ScreenEffects : MonoBehaviour
     private void UpdateBlind()
     {
         if (_blindImage == null) return;
-        var now = Time.time;
-        var remaining = _blindUntil - now;
+        var remaining = _blindUntil - Time.time;
         if (remaining <= 0f)
         {
             if (_blindImage.gameObject.activeSelf) _blindImage.gameObject.SetActive(false);
