@@ -124,9 +124,9 @@ public sealed class RuneOverlay : MonoBehaviour
 
         // SlotIcon, if present, becomes the frame behind the rune art. The rune art comes from the
         // item, or failing that from the node.
-        Sprite cleared = SpriteField(item, "SlotIcon");
-        Sprite owned = SpriteField(item, "Icon") ?? node.Icon;
-        if (owned != null)
+        Sprite frame = SpriteProperty(item, "SlotIcon");
+        Sprite icon = SpriteProperty(item, "Icon") ?? node.Icon;
+        if (icon != null)
         {
             Vector2 size = ScreenSize(target);
             // The label matches the node's larger on-screen side, clamped to 24–220 canvas units.
@@ -134,12 +134,12 @@ public sealed class RuneOverlay : MonoBehaviour
             float diameter = Mathf.Clamp(Mathf.Max(size.x, size.y), 24f, 220f);
             rect.sizeDelta = new Vector2(diameter, diameter);
             rect.anchoredPosition = local;
-            background.enabled = cleared != null;
-            background.sprite = cleared;
+            background.enabled = frame != null;
+            background.sprite = frame;
             background.color = Color.white;
             background.preserveAspect = true;
             art.enabled = true;
-            art.sprite = owned;
+            art.sprite = icon;
             art.color = Color.white;
             _icons[key] = true;
             if (text != null) text.text = "";
@@ -163,7 +163,7 @@ public sealed class RuneOverlay : MonoBehaviour
     /// The property is read by name through reflection. A missing property, an exception or any
     /// other type yields null.
     /// </summary>
-    private static Sprite SpriteField(SkillTreePanelItem item, string name)
+    private static Sprite SpriteProperty(SkillTreePanelItem item, string name)
     {
         try
         {
