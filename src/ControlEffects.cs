@@ -1,6 +1,5 @@
 using System;
 using BepInEx.Logging;
-using HarmonyX = HarmonyLib.Harmony;
 using HarmonyLib;
 using UnityEngine;
 
@@ -46,7 +45,7 @@ internal sealed class ControlEffects : MonoBehaviour
             // Movement is then never patched, and Inverted changes nothing.
             var target = AccessTools.Method(typeof(InputManager), nameof(InputManager.GetMovementValue))
                 ?? throw new MissingMemberException("InputManager.GetMovementValue");
-            new HarmonyX(HarmonyId).Patch(
+            new Harmony(HarmonyId).Patch(
                 original: target,
                 postfix: new HarmonyMethod(AccessTools.Method(typeof(ControlEffects), nameof(InvertMovement))));
             Log?.LogInfo("ControlEffects: movement input hook installed");

@@ -25,7 +25,7 @@ public sealed class CursedChoice : MonoBehaviour
 
     // Prompts can arrive several at once; the picks are queued and shown one after another.
     private int _queued;
-    private TMPro.TextMeshProUGUI? _counter;
+    private TextMeshProUGUI? _counter;
 
     private static ManualLogSource? Log => Plugin.Logger;
 
@@ -102,8 +102,6 @@ public sealed class CursedChoice : MonoBehaviour
             // queued death keeps the same freeze.
             Pause();
 
-            // gameplay is frozen while this is up: a modal that lets the game run underneath is not one
-
             var panel = MakeRect("Panel", rootRect, new Vector2(980, 620), Vector2.zero);
             panel.anchorMin = panel.anchorMax = new Vector2(0.5f, 0.5f);
             panel.pivot = new Vector2(0.5f, 0.5f);
@@ -162,8 +160,7 @@ public sealed class CursedChoice : MonoBehaviour
         colors.highlightedColor = new Color(0.28f, 0.22f, 0.34f, 1f);
         colors.pressedColor = new Color(0.36f, 0.26f, 0.42f, 1f);
         button.colors = colors;
-        var chosen = power;
-        button.onClick.AddListener(new Action(() => Choose(chosen)));
+        button.onClick.AddListener(new Action(() => Choose(power)));
 
         MakeText(node, "Name", power.Name, 26, TextAlignmentOptions.Center, Color.white,
             new Vector2(0, 20), new Vector2(820, 32));
