@@ -32,7 +32,7 @@ namespace SoulstoneAP
         private readonly List<int> _seen = new List<int>();
         private RectTransform _layer;
         private float _next;
-        private float _diag;
+        private float _nextReport;
         private bool _warned;
         private bool _logged;
 
@@ -159,8 +159,8 @@ namespace SoulstoneAP
                 Plugin.Logger?.LogInfo("CheckBadges: " + badges + " " + kind + " badges, book=" + LocationBook.Count);
                 return;
             }
-            if (Time.unscaledTime < _diag) return;
-            _diag = Time.unscaledTime + 10f;
+            if (Time.unscaledTime < _nextReport) return;
+            _nextReport = Time.unscaledTime + 10f;
             Plugin.Logger?.LogInfo("CheckBadges: " + kind + " badges=" + badges + " found=" + found
                 + " first='" + first + "' rect=" + ok + " book=" + LocationBook.Count);
         }

@@ -5,8 +5,8 @@ using BepInEx.Logging;
 namespace SoulstoneAP;
 
 /// <summary>
-/// Mirrors BepInEx log output into a buffer the options menu's Console page can display - the
-/// place to watch the AP link diagnostics.
+/// Mirrors BepInEx log output into a buffer the panel's Console tab displays - the place to
+/// watch the AP link diagnostics.
 /// </summary>
 internal sealed class ConsoleLog : ILogListener
 {
@@ -29,7 +29,7 @@ internal sealed class ConsoleLog : ILogListener
         }
     }
 
-    /// <summary>Subscribes the buffer once; call from the mod loader at Awake.</summary>
+    /// <summary>Subscribes the buffer once; Plugin.Load calls it.</summary>
     public static void Install() => Logger.Listeners.Add(new ConsoleLog());
 
     public void Dispose() { }
