@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using BepInEx.Logging;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
@@ -665,8 +664,7 @@ public sealed class ApPanel : MonoBehaviour
         Button button = boxRect.gameObject.AddComponent<Button>();
         button.targetGraphic = background;
         button.transition = Selectable.Transition.None;
-        // Same managed Action to UnityAction cast as in MakeButton.
-        button.onClick.AddListener((UnityAction)new Action(() => SetActiveField(field)));
+        button.onClick.AddListener(new Action(() => SetActiveField(field)));
         return field;
     }
 
@@ -686,7 +684,7 @@ public sealed class ApPanel : MonoBehaviour
 
         Button button = rect.gameObject.AddComponent<Button>();
         button.targetGraphic = image;
-        button.onClick.AddListener((UnityAction)new Action(() => onClick()));
+        button.onClick.AddListener(new Action(() => onClick()));
 
         TextMeshProUGUI text = MakeText(rect, name + "Label", label, 17, TextAlignmentOptions.Center, Color.white, Vector2.zero, size);
         text.rectTransform.anchorMin = Vector2.zero;
